@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// Resolves the version-specific connection manager at startup and runs its Open loop until
-/// stopped.
+/// stopped, then closes the connection.
 /// </summary>
 public class BackgroundStartHostedService : BackgroundService
 {
@@ -34,6 +34,7 @@ public class BackgroundStartHostedService : BackgroundService
         {
             var connectionManager = await _connectionManagerRepository.Get();
             await connectionManager.Open(stoppingToken);
+            await connectionManager.Close();
         }
         catch (Exception exception)
         {

@@ -1,0 +1,10 @@
+using System;
+
+namespace Agent.Common.Exceptions;
+
+public class SchedulerException : Exception
+{
+    public SchedulerException(string message) : base(message)
+    {
+    }
+}

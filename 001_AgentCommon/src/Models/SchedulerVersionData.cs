@@ -1,0 +1,6 @@
+namespace Agent.Common.Models;
+
+public class SchedulerVersionData
+{
+    public string Version { get; set; }
+}
