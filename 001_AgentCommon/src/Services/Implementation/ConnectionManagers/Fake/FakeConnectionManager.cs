@@ -26,6 +26,7 @@ public class FakeConnectionManager : ConnectionManager
     {
         await _workConfigRepository.Load(cancellationToken);
         await _workConfigRepository.Update(_workConfigRepository.GetLocal().ToList());
+        // WhenAny returns once the delay is cancelled, without throwing.
         await Task.WhenAny(Task.Delay(Timeout.Infinite, cancellationToken));
     }
 
