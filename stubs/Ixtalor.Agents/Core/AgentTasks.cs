@@ -78,7 +78,6 @@ namespace Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents
 
         public void Compress()
         {
-            if (IsCompressed || Output is null) return;
             using var buffer = new MemoryStream();
             using (var gzip = new GZipStream(buffer, CompressionLevel.Optimal))
             {

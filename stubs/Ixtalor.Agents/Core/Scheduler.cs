@@ -56,7 +56,6 @@ namespace Ixtalor.Core.Models.Agents.Scheduler
     public class AgentLocalWorkConfig
     {
         public string Name { get; set; }
-        public string Script { get; set; }
     }
 }
 
