@@ -74,6 +74,12 @@ public class AgentServicesTests
         Assert.False(failed.Result.Success);
         Assert.Contains("code 3", failed.Result.Message);
         Assert.Equal("[info] before", failed.Decompress());
+
+        var unsupported = TaskEvent(SleepScript);
+        unsupported.TaskInfo.ScriptType = (AgentTaskScriptTypes)1;
+        await Assert.ThrowsAsync<NotImplementedException>(() => executor.Execute(unsupported));
+        await Assert.ThrowsAsync<NotImplementedException>(() => executor.ExecuteContinuously(unsupported));
+        Assert.Equal(executor.SlotsCount, executor.FreeSlotsCount);
     }
 
     [Fact]
@@ -103,6 +109,7 @@ public class AgentServicesTests
         var queue = services.GetRequiredService<IWorkConfigToStartQueue>();
         var executor = services.GetRequiredService<ITaskExecutor>();
 
+        await manager.Update(new[] { WorkConfig(1, SleepScript) });
         await manager.Update(new[] { WorkConfig(1, SleepScript), WorkConfig(2, SleepScript) });
         Assert.Equal(2, queue.Count);
         var runs = new[] { executor.ExecuteContinuously(queue.Dequeue()), executor.ExecuteContinuously(queue.Dequeue()) };

@@ -44,6 +44,11 @@ public class EndToEndTests
         Directory.CreateDirectory(Path.Combine(agentFolder, "workconfigs"));
         File.WriteAllText(Path.Combine(agentFolder, "workconfigs", "local.yml"), "steps:\n  - run: echo local\n");
 
+        // A work config file that the server cannot read makes its Register throw until it is removed.
+        var brokenWorkConfig = Path.Combine(root, "workconfigs", "broken.yaml");
+        Directory.CreateDirectory(Path.GetDirectoryName(brokenWorkConfig));
+        File.CreateSymbolicLink(brokenWorkConfig, Path.Combine(root, "missing.yaml"));
+
         await using var server = SchedulerServer.Program.Build(new[] { "--urls=http://127.0.0.1:0", $"--contentRoot={root}", "--Key=e2e-key" });
         await server.StartAsync();
         var baseUri = server.Urls.Single() + "/";
@@ -55,6 +60,8 @@ public class EndToEndTests
             $"--WorkConfigs:Path={Path.Combine(agentFolder, "workconfigs")}", $"--Plugins:CSharpPath={Path.Combine(agentFolder, "plugins")}"
         });
         await agent.StartAsync();
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        File.Delete(brokenWorkConfig);
         await WaitFor(() => Task.FromResult(state.Agents.Values.Any(x => x.WorkConfigs.Single().Name == "local")));
 
         using var http = new HttpClient { BaseAddress = new Uri(baseUri) };

@@ -34,8 +34,8 @@ public class SchedulerHub : Hub
         }
 
         var agentId = Guid.NewGuid();
-        _state.Agents[Context.ConnectionId] = agent;
         var workConfigs = _state.ReadWorkConfigs();
+        _state.Agents[Context.ConnectionId] = agent;
         Console.WriteLine($"Agent {agent.Name} ({agent.OperationSystemType}, {agent.Ip}, version {agent.Version}) registered as {agentId}; " +
             $"local work configs: [{string.Join(", ", agent.WorkConfigs.Select(x => x.Name))}]; " +
             $"plugins: [{string.Join(", ", agent.Plugins.Select(x => x.PluginTaskCommand))}]; sent {workConfigs.Count} work configs.");

@@ -283,13 +283,14 @@ public class ConnectionManager
         while (!cancellationToken.IsCancellationRequested && Connection.State == HubConnectionState.Disconnected)
         {
             _logger.LogInformation("Establishing connection.");
+            var registered = false;
 
             try
             {
                 // Settings.Connection.Timeout is in seconds and applies jointly to StartAsync and
                 // Register.
-                var timeoutCancelationToken = new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout));
-                var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
+                using var timeoutCancelationToken = new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout));
+                using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
                     cancellationToken, timeoutCancelationToken.Token);
 
                 var connectionToken = cancellationTokenSource.Token;
@@ -313,6 +314,7 @@ public class ConnectionManager
                 // The agent id is stored globally; LogBuffer uses it as the key for buffered log
                 // lines.
                 AppOptions.AgentId = result.AgentId;
+                registered = true;
                 _logger.LogInformation("Connection established.");
 
                 await _workConfigRepository.Update(result.WorkConfigs);
@@ -321,6 +323,13 @@ public class ConnectionManager
             {
                 _logger.LogError(e, "Error while connecting. Details: {Message}", e.Message);
                 reconnectionAttempts++;
+
+                // A connection that started but did not register is stopped, so that State returns
+                // to Disconnected and the loop tries again.
+                if (!registered)
+                {
+                    await Connection.StopAsync(cancellationToken);
+                }
 
                 if (reconnectionAttempts > Settings.Connection.RetryCount)
                 {

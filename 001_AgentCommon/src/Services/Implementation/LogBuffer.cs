@@ -66,8 +66,8 @@ public class LogBuffer : ILogBuffer
     }
 
     /// <summary>
-    /// AddLogs does not take the semaphore, so lines added between the snapshot and Clear can be
-    /// dropped.
+    /// Takes each agent's lines out of the buffer on their own, so lines that AddLogs adds meanwhile
+    /// stay for the next fetch.
     /// </summary>
     public async Task<IEnumerable<AgentLog>> FetchLogs()
     {
@@ -78,11 +78,9 @@ public class LogBuffer : ILogBuffer
             var result = _logs.Select(x => new AgentLog
                 {
                     AgentId = x.Key,
-                    OutputLines = x.Value
+                    OutputLines = _logs.TryRemove(x.Key, out var lines) ? lines : x.Value
                 })
                 .ToList();
-
-            _logs.Clear();
 
             return result;
         }

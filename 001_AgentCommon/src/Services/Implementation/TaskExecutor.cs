@@ -159,7 +159,7 @@ namespace Agent.Common.Services.Implementation
 				sw.Stop();
 
 				// The slot is freed only after output is read and compressed; if an exception
-				// escapes before this point, the entry stays and keeps the slot taken.
+				// escapes before this point, the finally below frees it.
 				_slots.TryRemove(taskEvent.Id, out var _);
 
 				return result;
@@ -167,7 +167,9 @@ namespace Agent.Common.Services.Implementation
 			finally
 			{
 				// Disposal runs even when TryAdd fails, so a duplicate id never leaves an
-				// undisposed token source; the existing entry for that id is left untouched.
+				// undisposed token source. Only this call's own entry is removed, so the existing
+				// entry for a duplicate id is left untouched.
+				_slots.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(taskEvent.Id, cancellationTokenSource));
 				cancellationTokenSource.Dispose();
 			}
 		}
@@ -230,6 +232,9 @@ namespace Agent.Common.Services.Implementation
 			}
 			finally
 			{
+				// Frees the slot when an exception escapes before the inner try; only this call's
+				// own entry is removed.
+				_slots.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(taskEvent.Id, cancellationTokenSource));
 				cancellationTokenSource.Dispose();
 			}
 		}

@@ -149,9 +149,18 @@ public class WorkConfigManager : IWorkConfigManager
                 throw new InvalidOperationException("Too many workConfigs.");
 
             // очищаем список ещё не запущенных задач
-            _workConfigToStartQueue.Clear();
+            var droppedTaskIds = new HashSet<Guid>();
+            while (_workConfigToStartQueue.Dequeue() is { } droppedTaskEvent)
+                droppedTaskIds.Add(droppedTaskEvent.Id);
 
-            // The queue is cleared first, so events left waiting from earlier updates are dropped
+            // Configurations whose start was dropped are untracked, so they are queued again below
+            // if they are still in the set.
+            foreach (var id in _systemExecutingWorkConfigs.Where(x => droppedTaskIds.Contains(x.Value.TaskId)).Select(x => x.Key).ToList())
+                _systemExecutingWorkConfigs.Remove(id);
+            foreach (var name in _localExecutingWorkConfigs.Where(x => droppedTaskIds.Contains(x.Value.TaskId)).Select(x => x.Key).ToList())
+                _localExecutingWorkConfigs.Remove(name);
+
+            // The queue is emptied first, so events left waiting from earlier updates are dropped
             // before the new starts are enqueued.
             UpdateSystemWorkConfigs(systemWorkConfigs);
             UpdateLocalWorkConfigs(localWorkConfigs);
