@@ -36,7 +36,7 @@ public class ConnectionManager
 
     private static readonly TimeSpan _cycleDuration = TimeSpan.FromSeconds(1);
 
-    private readonly IWorkConfigManager _workConfigRepository;
+    private readonly IWorkConfigManager _workConfigManager;
 
     private readonly ILogger<ConnectionManager> _logger;
 
@@ -53,10 +53,10 @@ public class ConnectionManager
 	/// Close, SendLogs and LoadPlugin would throw NullReferenceException on this instance.
 	/// </summary>
 	public ConnectionManager(
-        IWorkConfigManager workConfigRepository,
+        IWorkConfigManager workConfigManager,
         ILogger<ConnectionManager> logger)
     {
-        _workConfigRepository = workConfigRepository;
+        _workConfigManager = workConfigManager;
         _logger = logger;
         
         _connectConfigService = null;
@@ -71,7 +71,7 @@ public class ConnectionManager
     }
 
     public ConnectionManager(
-        IWorkConfigManager workConfigRepository,
+        IWorkConfigManager workConfigManager,
         ILogger<ConnectionManager> logger,
         IPluginLoader pluginLoader,
         IKeyAccessor keyAccessor,
@@ -79,7 +79,7 @@ public class ConnectionManager
         IPluginManager pluginManager,
         IOptions<Settings> settings)
     {
-        _workConfigRepository = workConfigRepository;
+        _workConfigManager = workConfigManager;
         _logger = logger;
         _pluginLoader = pluginLoader;
         _keyAccessor = keyAccessor;
@@ -153,7 +153,7 @@ public class ConnectionManager
             throw new DataIsNotProvidedException("Authorization key");
         }
 
-        await _workConfigRepository.Load(cancellationToken);
+        await _workConfigManager.Load(cancellationToken);
 
         await _connectConfigService.Load(cancellationToken);
 
@@ -289,9 +289,9 @@ public class ConnectionManager
             {
                 // Settings.Connection.Timeout is in seconds and applies jointly to StartAsync and
                 // Register.
-                using var timeoutCancelationToken = new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout));
+                using var timeoutCancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout));
                 using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
-                    cancellationToken, timeoutCancelationToken.Token);
+                    cancellationToken, timeoutCancellationTokenSource.Token);
 
                 var connectionToken = cancellationTokenSource.Token;
 
@@ -317,7 +317,7 @@ public class ConnectionManager
                 registered = true;
                 _logger.LogInformation("Connection established.");
 
-                await _workConfigRepository.Update(result.WorkConfigs);
+                await _workConfigManager.Update(result.WorkConfigs);
             }
             catch (Exception e)
             {
@@ -364,7 +364,7 @@ public class ConnectionManager
                 Content = _connectConfigService.GetContent()
             },
             Plugins = _pluginManager.Plugins.Adapt<List<SchedulerAgentPlugin>>(),
-            WorkConfigs = _workConfigRepository.GetLocal().Adapt<List<AgentLocalWorkConfig>>(),
+            WorkConfigs = _workConfigManager.GetLocal().Adapt<List<AgentLocalWorkConfig>>(),
         };
 
         return agentInfo;

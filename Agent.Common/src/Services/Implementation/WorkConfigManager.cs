@@ -176,21 +176,21 @@ public class WorkConfigManager : IWorkConfigManager
 
     private void UpdateSystemWorkConfigs(IEnumerable<AgentTasksInfo.WorkConfigInfo> updateSystemWorkConfigs)
     {
-        var exisingSystemWorkConfigs = _systemExecutingWorkConfigs
+        var existingSystemWorkConfigs = _systemExecutingWorkConfigs
             .Select(x => x.Value.WorkConfig)
             .ToList();
 
         // Получаем id ресурсов, которые нужно добавить
-        var idsToAdd = updateSystemWorkConfigs.Select(x => x.Id).Except(exisingSystemWorkConfigs.Select(x => x.Id))
+        var idsToAdd = updateSystemWorkConfigs.Select(x => x.Id).Except(existingSystemWorkConfigs.Select(x => x.Id))
             .ToList();
 
         // Получаем id ресурсов, которые нужно удалить
-        var idsToRemove = exisingSystemWorkConfigs.Select(x => x.Id)
+        var idsToRemove = existingSystemWorkConfigs.Select(x => x.Id)
             .Except(updateSystemWorkConfigs.Select(x => x.Id))
             .ToList();
 
         // Обновляем скрипт ресурсов, которые нужно обновить
-        var updatedIds = UpdateSystemWorkConfigsScript(exisingSystemWorkConfigs, updateSystemWorkConfigs);
+        var updatedIds = UpdateSystemWorkConfigsScript(existingSystemWorkConfigs, updateSystemWorkConfigs);
 
         // Changed configurations are stopped as well as removed ones, so they can be started again
         // with the new script.
@@ -252,13 +252,13 @@ public class WorkConfigManager : IWorkConfigManager
     /// differed. An Id missing from either side produces no entry.
     /// </summary>
     private static IEnumerable<long> UpdateSystemWorkConfigsScript(
-        IEnumerable<AgentTasksInfo.WorkConfigInfo> exisingWorkConfigs,
+        IEnumerable<AgentTasksInfo.WorkConfigInfo> existingWorkConfigs,
         IEnumerable<AgentTasksInfo.WorkConfigInfo> updateWorkConfigs)
     {
         // Ресурсы, которые были обновлены и нужно это применить
         var systemWorkConfigsToUpdateIds = new List<long>();
 
-        exisingWorkConfigs
+        existingWorkConfigs
             .Join(updateWorkConfigs,
                 x => x.Id,
                 x => x.Id,
@@ -280,19 +280,19 @@ public class WorkConfigManager : IWorkConfigManager
     }
 
     private static IEnumerable<string> UpdateLocalWorkConfigsScript(
-        IEnumerable<AgentTasksInfo.WorkConfigInfo> exisingWorkConfigs,
+        IEnumerable<AgentTasksInfo.WorkConfigInfo> existingWorkConfigs,
         IEnumerable<AgentTasksInfo.WorkConfigInfo> updateWorkConfigs)
     {
         // The local dictionary must hold only Id 0 entries. A positive Id means a system
         // configuration got into it.
-        if (exisingWorkConfigs.Any(x => x.Id > 0))
-            throw new ArgumentException("Cannot contains system WorkConfigs.", nameof(exisingWorkConfigs));
+        if (existingWorkConfigs.Any(x => x.Id > 0))
+            throw new ArgumentException("Cannot contains system WorkConfigs.", nameof(existingWorkConfigs));
 
         // Ресурсы, которые были обновлены и нужно это применить
         var workConfigsToUpdateNames = new List<string>();
 
         // Both sides are de-duplicated by Name so that the join yields at most one pair per name.
-        exisingWorkConfigs
+        existingWorkConfigs
             .DistinctBy(x => x.Name)
             .Join(updateWorkConfigs.DistinctBy(x => x.Name),
                 x => x.Name,
@@ -358,9 +358,9 @@ public class WorkConfigManager : IWorkConfigManager
         }
     }
 
-    private void StartLocal(IEnumerable<AgentTasksInfo.WorkConfigInfo> localWorkConfigNames)
+    private void StartLocal(IEnumerable<AgentTasksInfo.WorkConfigInfo> localWorkConfigs)
     {
-        var workConfigsFiltered = localWorkConfigNames.DistinctBy(x => x.Name).ToList();
+        var workConfigsFiltered = localWorkConfigs.DistinctBy(x => x.Name).ToList();
 
         if (workConfigsFiltered.Count == 0)
             return;

@@ -23,7 +23,7 @@ public class ConnectionManagerV1_0 : ConnectionManager
     private readonly ILogger<ConnectionManager> _logger;
 
     public ConnectionManagerV1_0(
-        IWorkConfigManager workConfigRepository,
+        IWorkConfigManager workConfigManager,
         ILogger<ConnectionManager> logger,
         IPluginLoader pluginLoader,
         IKeyAccessor keyAccessor,
@@ -32,7 +32,7 @@ public class ConnectionManagerV1_0 : ConnectionManager
         IOptions<Settings> settings,
         ITaskExecutor taskExecutor,
         IEventContext eventContext)
-        : base(workConfigRepository, logger, pluginLoader, keyAccessor, connectConfigService, pluginManager, settings)
+        : base(workConfigManager, logger, pluginLoader, keyAccessor, connectConfigService, pluginManager, settings)
     {
         _taskExecutor = taskExecutor;
         _eventContext = eventContext;

@@ -15,7 +15,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers;
 public class ConnectionManagerV1_1 : ConnectionManagerV1_0
 {
     public ConnectionManagerV1_1(
-        IWorkConfigManager workConfigRepository,
+        IWorkConfigManager workConfigManager,
         ILogger<ConnectionManager> logger,
         IPluginLoader pluginLoader,
         IKeyAccessor keyAccessor,
@@ -24,8 +24,8 @@ public class ConnectionManagerV1_1 : ConnectionManagerV1_0
         IOptions<Settings> settings,
         ITaskExecutor taskExecutor,
         IEventContext eventContext)
-        : base(workConfigRepository, logger, pluginLoader, keyAccessor, connectConfigService, pluginManager, settings, taskExecutor, eventContext)
+        : base(workConfigManager, logger, pluginLoader, keyAccessor, connectConfigService, pluginManager, settings, taskExecutor, eventContext)
     {
-        Connection.On<IEnumerable<WorkConfigInfo>>("UpdateWorkConfigs", workConfigRepository.Update);
+        Connection.On<IEnumerable<WorkConfigInfo>>("UpdateWorkConfigs", workConfigManager.Update);
     }
 }

@@ -12,20 +12,20 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers.Fake;
 /// </summary>
 public class FakeConnectionManager : ConnectionManager
 {
-    private readonly IWorkConfigManager _workConfigRepository;
+    private readonly IWorkConfigManager _workConfigManager;
     private readonly ILogger<ConnectionManager> _logger;
 
-    public FakeConnectionManager(IWorkConfigManager workConfigRepository, ILogger<ConnectionManager> logger)
-        : base(workConfigRepository, logger)
+    public FakeConnectionManager(IWorkConfigManager workConfigManager, ILogger<ConnectionManager> logger)
+        : base(workConfigManager, logger)
     {
-        _workConfigRepository = workConfigRepository;
+        _workConfigManager = workConfigManager;
         _logger = logger;
     }
 
     public override async Task Open(CancellationToken cancellationToken = default)
     {
-        await _workConfigRepository.Load(cancellationToken);
-        await _workConfigRepository.Update(_workConfigRepository.GetLocal().ToList());
+        await _workConfigManager.Load(cancellationToken);
+        await _workConfigManager.Update(_workConfigManager.GetLocal().ToList());
         // WhenAny returns once the delay is cancelled, without throwing.
         await Task.WhenAny(Task.Delay(Timeout.Infinite, cancellationToken));
     }
