@@ -49,7 +49,6 @@ namespace Agent.Common.Services.Implementation
 			_logBuffer = logBuffer;
 			_metrics = metrics;
 			_logger = logger;
-			_metrics = metrics;
 			_slotsCount = settings.Value.Agent.SlotsCount;
 			_defaultTimeout = TimeSpan.FromSeconds(settings.Value.Timeout);
 		}
@@ -214,7 +213,6 @@ namespace Agent.Common.Services.Implementation
 				}
 				catch (OperationCanceledException ex)
 				{
-					var result = new AgentTaskResultEvent(taskEvent, AgentTaskHelper.ErrorResult("Agent task has been cancelled."));
 					_logger.LogError(ex, "Agent task was cancelled. Details: {Message}", ex.Message);
 					throw;
 				}
